@@ -43,8 +43,7 @@ namespace MXFederal {
                     break;
                 case Constants.mode_windows:
                     FreeConsole();
-                    App app = new App();
-                    app.Run();
+                    RunWindowsMode();
                     break;
                 default:
                     Console.WriteLine("config mode is wrang. please check app.config");
@@ -53,6 +52,12 @@ namespace MXFederal {
             }
 
 
+        }
+
+        // Apart from Main: Mono compiles a method whole, and App needs WPF.
+        static void RunWindowsMode() {
+            App app = new App();
+            app.Run();
         }
 
         static void CurrentDomain_ProcessExit(object sender, EventArgs e) {

@@ -1,0 +1,46 @@
+using System.IO;
+using MXFederal.util;
+using Xunit;
+
+namespace MXFederal.Tests {
+    public class MXviewTests {
+        [Fact]
+        public void ConsoleStartsEntriesDependenciesFirstAndStopsOnCtrlC() {
+            using (Install install = new Install()) {
+                install.Start(
+                    Install.Entry("worker", "echo up > {0}/worker; exec tail -f {0}/worker", ", \"Depency\": [\"noisy\"]"),
+                    Install.Entry("noisy", "echo oops >&2; echo up > {0}/noisy; exec tail -f {0}/noisy", ", \"Monitor\": true"));
+                Install.WaitFor(() => install.Exists("worker") && install.Log("noisy_error").Contains("oops"));
+                Assert.True(install.Log("ServiceLog").IndexOf("Process Run noisy") < install.Log("ServiceLog").IndexOf("Process Run worker"));
+
+                install.Signal("INT");
+                Assert.True(install.Mono.WaitForExit(10000));
+                Assert.Contains("Stop NewMXview Service", install.Log("ServiceLog"));
+            }
+        }
+
+        [Fact]
+        public void EntryWhoseProgramIsMissingIsLoggedAndTheOthersStart() {
+            using (Install install = new Install()) {
+                install.Start(
+                    "{\"Name\": \"ghost\", \"ExecPath\": \"/\", \"ExecCommand\": \"/no/such/program\", \"DelayTime\": 100}",
+                    Install.Entry("after", "echo up > {0}/after; exec tail -f {0}/after"));
+                Install.WaitFor(() => install.Exists("after"));
+                Assert.Contains("Error On the open ghost", install.Log("ServiceLog"));
+            }
+        }
+
+        [Fact]
+        public void LoadJsonReadsEveryField() {
+            string path = Path.GetTempFileName();
+            File.WriteAllText(path, "[{\"Name\": \"a\", \"ExecPath\": \"p\", \"ExecCommand\": \"c\", \"Arg\": \"x y\", \"DelayTime\": 5, " +
+                "\"Monitor\": true, \"Strict\": true, \"Depency\": [\"b\"], \"EnvVar\": {\"K\": \"V\"}}, {\"Name\": \"b\"}]");
+            Config.Config config = FileHandler.LoadJson(path)[0];
+            File.Delete(path);
+
+            Assert.Equal(new object[] { "a", "p", "c", "x y", 5, true, true, "b", "V" },
+                new object[] { config.Name, config.ExecPath, config.ExecCommand, config.Arg, config.DelayTime,
+                    config.Monitor, config.Strict, (string)config.Depency[0], (string)config.EnvVar["K"] });
+        }
+    }
+}

@@ -179,6 +179,7 @@ namespace MXFederal {
                             } else {
                                 Config.Config depConfig = configs.Find(x => x.Name == name);
                                 StartAllProcessWithConfigs(new List<Config.Config>() { depConfig });
+                                dependency.AddRange(processMonitor.Keys.Where(x => x.Config.Name == name));
                             }
                         }
                     }

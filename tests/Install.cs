@@ -5,21 +5,24 @@ using System.Threading;
 using Xunit;
 
 namespace MXFederal.Tests {
-    // MXview.exe with its build, copied into a temporary folder and run there under Mono as the README says.
+    // MXview.exe with its build, copied into a temporary folder and run there under Mono as the README says,
+    // with a %mxviewpro_data% folder in it and the stop programs of stubs/ on PATH.
     // Dispose ends every process whose command line names that folder.
     class Install : IDisposable {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "mxview-" + Guid.NewGuid().ToString("N"));
         public Process Mono;
+        private readonly string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..");
 
-        public Install(string mode = "console") {
-            string baseDirectory = AppDomain.CurrentDomain.BaseDirectory;
-            string build = Path.Combine(baseDirectory, "..", "..", "..", "..", "src", "bin", new DirectoryInfo(baseDirectory).Parent.Name, "net48");
-            Directory.CreateDirectory(Folder);
+        public Install(string mode = "console", string killProcesses = "") {
+            string build = Path.Combine(root, "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
+            // Mono keeps the trailing backslash of the folder that KillChildProcess.exe runs in.
+            Directory.CreateDirectory(Path.Combine(Folder, "data", "nms-platform", "utility", "MXviewFoundation", "publish\\"));
             foreach (string file in Directory.GetFiles(build)) {
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             }
             string settings = Path.Combine(Folder, "MXview.exe.config");
-            File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"console\"", "\"" + mode + "\""));
+            File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"console\"", "\"" + mode + "\"")
+                .Replace("\"KillProcesses\" value=\"\"", "\"KillProcesses\" value=\"" + killProcesses + "\""));
         }
 
         // A config.json entry; its program is "sh -c script", with {0} in the script standing for the folder.
@@ -28,12 +31,18 @@ namespace MXFederal.Tests {
                 "\"Arg\": \"-c \\\"" + script + "\\\"\"" + more + "}";
         }
 
-        public void Start(params string[] entries) {
+        public void WriteConfig(params string[] entries) {
             File.WriteAllText(Path.Combine(Folder, "config.json"), ("[" + string.Join(",", entries) + "]").Replace("{0}", Folder));
+        }
+
+        public void Start(params string[] entries) {
+            WriteConfig(entries);
             ProcessStartInfo start = new ProcessStartInfo("mono", "MXview.exe") {
                 WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardOutput = true
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            start.EnvironmentVariables["mxviewpro_data"] = Path.Combine(Folder, "data");
+            start.EnvironmentVariables["PATH"] = Path.Combine(root, "stubs") + ":" + start.EnvironmentVariables["PATH"];
             Mono = Process.Start(start);
         }
 
@@ -44,6 +53,12 @@ namespace MXFederal.Tests {
 
         public bool Exists(string name) {
             return File.Exists(Path.Combine(Folder, name));
+        }
+
+        public static bool Running(string commandLine) {
+            Process pgrep = Process.Start("pgrep", "-f \"" + commandLine + "\"");
+            pgrep.WaitForExit();
+            return pgrep.ExitCode == 0;
         }
 
         public void Signal(string signal) {

@@ -6,9 +6,10 @@ namespace MXFederal.Tests {
     public class MXviewTests {
         [Fact]
         public void ConsoleStartsEntriesDependenciesFirstAndStopsOnCtrlC() {
-            using (Install install = new Install()) {
+            using (Install install = new Install(killProcesses: "mxvictim.exe")) {
+                File.Copy("/bin/sleep", install.Folder + "/mxvictim");
                 install.Start(
-                    Install.Entry("worker", "echo up > {0}/worker; exec tail -f {0}/worker", ", \"Depency\": [\"noisy\"]"),
+                    Install.Entry("worker", "echo up > {0}/worker; exec {0}/mxvictim 300", ", \"Depency\": [\"noisy\"]"),
                     Install.Entry("noisy", "echo oops >&2; echo up > {0}/noisy; exec tail -f {0}/noisy", ", \"Monitor\": true"));
                 Install.WaitFor(() => install.Exists("worker") && install.Log("noisy_error").Contains("oops"));
                 Assert.True(install.Log("ServiceLog").IndexOf("Process Run noisy") < install.Log("ServiceLog").IndexOf("Process Run worker"));
@@ -16,6 +17,25 @@ namespace MXFederal.Tests {
                 install.Signal("INT");
                 Assert.True(install.Mono.WaitForExit(10000));
                 Assert.Contains("Stop NewMXview Service", install.Log("ServiceLog"));
+                Install.WaitFor(() => !Install.Running(install.Folder + "/mxvictim"));
+            }
+        }
+
+        [Fact]
+        public void StrictEntryRestartsWithItsDependencyAndFiveQuickExitsEndMXview() {
+            using (Install install = new Install()) {
+                string crasher = "{\"Name\": \"crasher\", \"ExecPath\": \"/bin/\", \"ExecCommand\": \"sleep\", \"Arg\": \"2\", " +
+                    "\"Monitor\": true, \"Strict\": true, \"DelayTime\": 100, \"Depency\": [\"child\"]}";
+                string child = Install.Entry("child", "echo up >> {0}/child; tail -f {0}/child; :");
+                install.Start(crasher, child);
+                Install.WaitFor(() => install.Log("ServiceLog").Contains("Process Run crasher"));
+                install.WriteConfig(crasher, child, Install.Entry("late", "echo up > {0}/late; exec tail -f {0}/late"));
+
+                Assert.True(install.Mono.WaitForExit(60000));
+                Assert.Contains("crashertrying to recover 5 times", install.Log("ServiceLog"));
+                Assert.Equal(5, File.ReadAllLines(install.Folder + "/child").Length);
+                Assert.False(Install.Running("tail -f " + install.Folder + "/child"));
+                Assert.True(install.Exists("late"));
             }
         }
 

@@ -11,12 +11,18 @@ namespace MXFederal.Tests {
     class Install : IDisposable {
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "mxview-" + Guid.NewGuid().ToString("N"));
         public Process Mono;
+        private readonly string mode;
+        // Where config.json and the logs are: the folder in console mode, %mxviewpro_data%\...\MXviewFoundation as a service.
+        private readonly string logs;
         private readonly string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..");
 
         public Install(string mode = "console", string killProcesses = "") {
             string build = Path.Combine(root, "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
+            string service = Path.Combine(Folder, "data", "nms-platform", "utility", "MXviewFoundation");
+            this.mode = mode;
+            logs = mode == "service" ? service : Folder;
             // Mono keeps the trailing backslash of the folder that KillChildProcess.exe runs in.
-            Directory.CreateDirectory(Path.Combine(Folder, "data", "nms-platform", "utility", "MXviewFoundation", "publish\\"));
+            Directory.CreateDirectory(Path.Combine(service, "publish\\"));
             foreach (string file in Directory.GetFiles(build)) {
                 File.Copy(file, Path.Combine(Folder, Path.GetFileName(file)));
             }
@@ -32,13 +38,14 @@ namespace MXFederal.Tests {
         }
 
         public void WriteConfig(params string[] entries) {
-            File.WriteAllText(Path.Combine(Folder, "config.json"), ("[" + string.Join(",", entries) + "]").Replace("{0}", Folder));
+            File.WriteAllText(Path.Combine(logs, "config.json"), ("[" + string.Join(",", entries) + "]").Replace("{0}", Folder));
         }
 
         public void Start(params string[] entries) {
             WriteConfig(entries);
-            ProcessStartInfo start = new ProcessStartInfo("mono", "MXview.exe") {
-                WorkingDirectory = Folder, UseShellExecute = false, RedirectStandardOutput = true
+            string command = (mode == "service" ? "mono-service --no-daemon -l:" + Folder + "/lock " : "mono ") + Folder + "/MXview.exe";
+            ProcessStartInfo start = new ProcessStartInfo("sh", "-c \"exec " + command + " > out.txt\"") {
+                WorkingDirectory = Folder, UseShellExecute = false
             };
             start.EnvironmentVariables["MONO_IOMAP"] = "all";
             start.EnvironmentVariables["mxviewpro_data"] = Path.Combine(Folder, "data");
@@ -47,7 +54,14 @@ namespace MXFederal.Tests {
         }
 
         public string Log(string name) {
-            string path = Path.Combine(Folder, name + ".log");
+            return Read(Path.Combine(logs, name + ".log"));
+        }
+
+        public string Output() {
+            return Read(Path.Combine(Folder, "out.txt"));
+        }
+
+        private static string Read(string path) {
             return File.Exists(path) ? File.ReadAllText(path) : "";
         }
 

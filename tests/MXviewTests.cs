@@ -11,7 +11,7 @@ namespace MXFederal.Tests {
                 install.Start(
                     Install.Entry("worker", "echo up > {0}/worker; exec {0}/mxvictim 300", ", \"Depency\": [\"noisy\"]"),
                     Install.Entry("noisy", "echo oops >&2; echo up > {0}/noisy; exec tail -f {0}/noisy", ", \"Monitor\": true"));
-                Install.WaitFor(() => install.Exists("worker") && install.Log("noisy_error").Contains("oops"));
+                Install.WaitFor(() => install.Output().Contains("MXview is running") && install.Exists("worker") && install.Log("noisy_error").Contains("oops"));
                 Assert.True(install.Log("ServiceLog").IndexOf("Process Run noisy") < install.Log("ServiceLog").IndexOf("Process Run worker"));
 
                 install.Signal("INT");
@@ -36,6 +36,20 @@ namespace MXFederal.Tests {
                 Assert.Equal(5, File.ReadAllLines(install.Folder + "/child").Length);
                 Assert.False(Install.Running("tail -f " + install.Folder + "/child"));
                 Assert.True(install.Exists("late"));
+            }
+        }
+
+        [Fact]
+        public void ServiceStartsEntriesAndStopsThemOnSigterm() {
+            using (Install install = new Install("service", "mxvictim.exe")) {
+                File.Copy("/bin/sleep", install.Folder + "/mxvictim");
+                install.Start(Install.Entry("victim", "echo up > {0}/victim; exec {0}/mxvictim 300"));
+                Install.WaitFor(() => install.Exists("victim") && install.Output().Contains("MXview is running"));
+
+                install.Signal("TERM");
+                Assert.True(install.Mono.WaitForExit(10000));
+                Assert.Contains("Windows Service Stop", install.Log("ServiceLog"));
+                Install.WaitFor(() => !Install.Running(install.Folder + "/mxvictim"));
             }
         }
 

@@ -16,7 +16,7 @@ namespace MXFederal.Tests {
         private readonly string logs;
         private readonly string root = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..");
 
-        public Install(string mode = "console", string killProcesses = "") {
+        public Install(string mode = "console", string killProcesses = "", string debug = "false") {
             string build = Path.Combine(root, "src", "bin", new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory).Parent.Name, "net48");
             string service = Path.Combine(Folder, "data", "nms-platform", "utility", "MXviewFoundation");
             this.mode = mode;
@@ -28,7 +28,8 @@ namespace MXFederal.Tests {
             }
             string settings = Path.Combine(Folder, "MXview.exe.config");
             File.WriteAllText(settings, File.ReadAllText(settings).Replace("\"console\"", "\"" + mode + "\"")
-                .Replace("\"KillProcesses\" value=\"\"", "\"KillProcesses\" value=\"" + killProcesses + "\""));
+                .Replace("\"KillProcesses\" value=\"\"", "\"KillProcesses\" value=\"" + killProcesses + "\"")
+                .Replace("\"Debug\" value=\"false\"", "\"Debug\" value=\"" + debug + "\""));
         }
 
         // A config.json entry; its program is "sh -c script", with {0} in the script standing for the folder.

@@ -6,12 +6,14 @@ namespace MXFederal.Tests {
     public class MXviewTests {
         [Fact]
         public void ConsoleStartsEntriesDependenciesFirstAndStopsOnCtrlC() {
-            using (Install install = new Install(killProcesses: "mxvictim.exe")) {
+            using (Install install = new Install(killProcesses: "mxvictim.exe", debug: "true")) {
                 File.Copy("/bin/sleep", install.Folder + "/mxvictim");
                 install.Start(
                     Install.Entry("worker", "echo up > {0}/worker; exec {0}/mxvictim 300", ", \"Depency\": [\"noisy\"]"),
-                    Install.Entry("noisy", "echo oops >&2; echo up > {0}/noisy; exec tail -f {0}/noisy", ", \"Monitor\": true"));
-                Install.WaitFor(() => install.Output().Contains("MXview is running") && install.Exists("worker") && install.Log("noisy_error").Contains("oops"));
+                    Install.Entry("noisy", "echo oops >&2; echo $GREETING; echo up > {0}/noisy; exec tail -f {0}/noisy",
+                        ", \"Monitor\": true, \"EnvVar\": {\"GREETING\": \"hello\"}"));
+                Install.WaitFor(() => install.Output().Contains("MXview is running") && install.Exists("worker") &&
+                    install.Log("noisy_error").Contains("oops") && install.Log("noisy").Contains("hello"));
                 Assert.True(install.Log("ServiceLog").IndexOf("Process Run noisy") < install.Log("ServiceLog").IndexOf("Process Run worker"));
 
                 install.Signal("INT");
@@ -50,6 +52,15 @@ namespace MXFederal.Tests {
                 Assert.True(install.Mono.WaitForExit(10000));
                 Assert.Contains("Windows Service Stop", install.Log("ServiceLog"));
                 Install.WaitFor(() => !Install.Running(install.Folder + "/mxvictim"));
+            }
+        }
+
+        [Fact]
+        public void UnknownModeIsReported() {
+            using (Install install = new Install("bogus")) {
+                install.Start();
+                Assert.True(install.Mono.WaitForExit(10000));
+                Assert.Contains("config mode is wrang. please check app.config", install.Output());
             }
         }
 

@@ -16,7 +16,7 @@ namespace MXFederal.util {
         public static void WriteToFile(string message, string name = "ServiceLog") {
             string folder = AppSettings.Instance.LogPath ?? AppDomain.CurrentDomain.BaseDirectory;
             lock (fileLock) {
-                File.AppendAllText(folder + name + ".log", message + Environment.NewLine);
+                File.AppendAllText(Path.Combine(folder, name + ".log"), message + Environment.NewLine);
             }
         }
     }

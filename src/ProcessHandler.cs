@@ -346,7 +346,7 @@ namespace MXFederal {
                             Config.Config conf = latestConfig.Find(x => x.Name == proc.Key.Config.Name);
 
                             if (conf != null) {
-                                if (tempConfig.Strict) {
+                                if (executedInfo.Config.Strict) {
                                     if (conf.Arg != proc.Key.Config.Arg || !JToken.DeepEquals(conf.Depency, proc.Key.Config.Depency)) {
 
                                         proc.Key.Config = conf;
@@ -434,6 +434,12 @@ namespace MXFederal {
             } catch (Exception e) {
 
                 FileHandler.WriteToFile("\n" +e.Message, "ErrorLog");
+                if (config.Strict) {
+                    foreach (KeyValuePair<string, ProcessInfo> entry in processList) {
+                        KillProcessAndChildren(entry.Value.Process.Id);
+                    }
+                    Environment.Exit(0);
+                }
                 return null;
             }
         }

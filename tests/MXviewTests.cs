@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading;
 using MXFederal.util;
 using Xunit;
 
@@ -42,12 +43,33 @@ namespace MXFederal.Tests {
         }
 
         [Fact]
+        public void RemovedStrictEntryStillLetsOthersRestartAndAStrictEntryThatCannotRestartEndsMXview() {
+            using (Install install = new Install()) {
+                File.Copy("/bin/sh", install.Folder + "/keeper");
+                string keeper = "{\"Name\": \"keeper\", \"ExecPath\": \"" + install.Folder + "/\", \"ExecCommand\": \"keeper\", " +
+                    "\"Monitor\": true, \"Strict\": true, \"DelayTime\": 100, \"Arg\": \"-c \\\"echo {1} >> {0}/keeper.txt; " +
+                    "until [ -f {0}/go2 ]; do sleep 0.1; done\\\"\"}";
+                install.Start(Install.Entry("gone", "until [ -f {0}/go1 ]; do sleep 0.1; done", ", \"Strict\": true"),
+                    keeper.Replace("{1}", "one"));
+                Install.WaitFor(() => install.Exists("keeper.txt"));
+                install.WriteConfig(keeper.Replace("{1}", "two"));
+                File.WriteAllText(install.Folder + "/go1", "");
+                Install.WaitFor(() => File.ReadAllText(install.Folder + "/keeper.txt").Contains("two"));
+
+                File.Delete(install.Folder + "/keeper");
+                File.WriteAllText(install.Folder + "/go2", "");
+                Assert.True(install.Mono.WaitForExit(20000));
+            }
+        }
+
+        [Fact]
         public void ServiceStartsEntriesAndStopsThemOnSigterm() {
             using (Install install = new Install("service", "mxvictim.exe")) {
                 File.Copy("/bin/sleep", install.Folder + "/mxvictim");
                 install.Start(Install.Entry("victim", "echo up > {0}/victim; exec {0}/mxvictim 300"));
                 Install.WaitFor(() => install.Exists("victim") && install.Output().Contains("MXview is running"));
-
+                // mono-service takes SIGTERM only once OnStart has returned, a moment after that line.
+                Thread.Sleep(1000);
                 install.Signal("TERM");
                 Assert.True(install.Mono.WaitForExit(10000));
                 Assert.Contains("Windows Service Stop", install.Log("ServiceLog"));

@@ -18,8 +18,7 @@ namespace MXFederal {
             string mode = ConfigurationManager.AppSettings["Mode"];
             string killProcesses = ConfigurationManager.AppSettings["KillProcesses"];
             string debug = ConfigurationManager.AppSettings["Debug"];
-            bool flag = debug != null && debug.ToLower().Equals("true");
-            MXFederal.Util.AppSettings.Instance.Debug = flag;
+            AppSettings.Instance.Debug = debug != null && debug.ToLower().Equals("true");
 
 
             // Set default value to console 

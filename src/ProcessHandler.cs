@@ -172,10 +172,9 @@ namespace MXFederal {
                     if (config.Depency != null) {
                         List<String> depsConfig = config.Depency.ToObject<List<String>>();
                         foreach (String name in depsConfig) {
-                            ProcessInfo rev = null;
-                            rev = processMonitor.Keys.ToList().Where(x => x.Config.Name == name).ToList().FirstOrDefault();
-                            if (rev != null) {
-                                dependency.Add(rev);
+                            ProcessInfo depInfo = processMonitor.Keys.Where(x => x.Config.Name == name).FirstOrDefault();
+                            if (depInfo != null) {
+                                dependency.Add(depInfo);
                             } else {
                                 Config.Config depConfig = configs.Find(x => x.Name == name);
                                 StartAllProcessWithConfigs(new List<Config.Config>() { depConfig });
@@ -387,7 +386,7 @@ namespace MXFederal {
                 if (Environment.ExpandEnvironmentVariables(config.ExecCommand) != config.ExecCommand) {
                     proc.StartInfo.FileName = Environment.ExpandEnvironmentVariables(config.ExecCommand);
                     if (config.Arg != null)
-                        proc.StartInfo.Arguments = Environment.ExpandEnvironmentVariables(config.ExecPath) + "\\" + Environment.ExpandEnvironmentVariables(config.Arg); ;
+                        proc.StartInfo.Arguments = Environment.ExpandEnvironmentVariables(config.ExecPath) + "\\" + Environment.ExpandEnvironmentVariables(config.Arg);
                 } else {
                     proc.StartInfo.FileName = Environment.ExpandEnvironmentVariables(config.ExecPath) + Environment.ExpandEnvironmentVariables(config.ExecCommand);
                     if (config.Arg != null)
